@@ -1,0 +1,9 @@
+namespace Zenmelio.Game;
+
+public enum BossTimerState : byte
+{
+    Waiting,
+    Window,
+    Respawned,
+    Alive,
+}

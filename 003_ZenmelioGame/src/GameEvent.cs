@@ -1,0 +1,5 @@
+using System;
+
+namespace Zenmelio.Game;
+
+public abstract record GameEvent(DateTime Time);

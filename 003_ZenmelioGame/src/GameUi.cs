@@ -1,0 +1,3 @@
+namespace Zenmelio.Game;
+
+public enum GameUi : byte { Trade, GuildStorage, ChatRoom, Other }

@@ -1,0 +1,5 @@
+using Zenmelio.Protocol;
+
+namespace Zenmelio.Game;
+
+public enum PartyShare : byte { Even, EachTake }

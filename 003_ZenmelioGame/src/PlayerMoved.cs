@@ -1,0 +1,3 @@
+namespace Zenmelio.Game;
+
+public sealed record PlayerMoved(DateTime Time) : GameEvent(Time);

@@ -1,0 +1,10 @@
+namespace Zenmelio.Game;
+
+public enum TowerState : byte
+{
+    None,
+    Accept,
+    InRun,
+    Ending,
+    Finished,
+}
