@@ -82,10 +82,10 @@ public sealed class LiteNetLibDecoder
                 break;
 
             case KindConnectAccept:
-                if (datagram.Direction == Direction.C2S)
+                if (datagram.Direction == Direction.Inbound)
                 {
                     Reset(datagram.ConnectionKey);
-                    events.Add(new ConnectionEvent(datagram.Time, datagram.ConnectionKey, ConnectionChange.Connected));
+                    events.Add(new ConnectionEvent(datagram.Time, datagram.ConnectionKey, ConnectionChange.Accepted));
                 }
 
                 break;
@@ -93,7 +93,7 @@ public sealed class LiteNetLibDecoder
             case KindDisconnect:
             case KindShutdownOk:
                 Reset(datagram.ConnectionKey);
-                events.Add(new ConnectionEvent(datagram.Time, datagram.ConnectionKey, ConnectionChange.Disconnected));
+                events.Add(new ConnectionEvent(datagram.Time, datagram.ConnectionKey, ConnectionChange.Closed));
                 break;
         }
     }
@@ -143,8 +143,8 @@ public sealed class LiteNetLibDecoder
 
     private void Reset(string connection)
     {
-        _states.Remove((connection, Direction.C2S));
-        _states.Remove((connection, Direction.S2C));
+        _states.Remove((connection, Direction.Outbound));
+        _states.Remove((connection, Direction.Inbound));
     }
 
     internal readonly record struct Fragment(ushort Id, ushort Part, ushort Total);

@@ -140,7 +140,7 @@ public sealed class FishNetDecoder
 
     private static bool Reliable(Delivery delivery)
     {
-        return delivery is Delivery.Reliable or Delivery.Ordered or Delivery.SecureReliable;
+        return delivery is Delivery.ReliableUnordered or Delivery.ReliableOrdered or Delivery.ReliableSequenced;
     }
 
     private void DecodeSplit(ref WireReader reader, Context context)
@@ -148,7 +148,7 @@ public sealed class FishNetDecoder
         var count = reader.Count();
 
         // A split of a different tick resets the buffer - a dropped split must not merge into the next message.
-        var assembly = context.Direction == Direction.ToClient ? context.State.InboundSplit : context.State.OutboundSplit;
+        var assembly = context.Direction == Direction.Inbound ? context.State.InboundSplit : context.State.OutboundSplit;
         if (assembly.Tick != context.Tick || assembly.Expected != count)
         {
             assembly.Buffer.SetLength(0);
@@ -228,7 +228,7 @@ public sealed class FishNetDecoder
                     _ = reader.VarS();
                     break;
                 case PacketVersion:
-                    if (context.Direction == Direction.ToClient)
+                    if (context.Direction == Direction.Inbound)
                     {
                         _ = reader.Bool();
                     }
@@ -262,7 +262,7 @@ public sealed class FishNetDecoder
 
     private void DecodeSpawn(ref WireReader reader, Context context)
     {
-        if (context.Direction == Direction.ToServer)
+        if (context.Direction == Direction.Outbound)
         {
             reader.Skip(reader.U16());
             return;
@@ -354,7 +354,7 @@ public sealed class FishNetDecoder
     private static void DecodeDespawn(ref WireReader reader, Context context)
     {
         int objectId;
-        if (context.Direction == Direction.ToClient)
+        if (context.Direction == Direction.Inbound)
         {
             objectId = checked((int)reader.VarS());
             reader.U8(); // DespawnType
@@ -425,7 +425,7 @@ public sealed class FishNetDecoder
 
     private bool DecodeLink(ref WireReader reader, Context context, ushort linkId, bool reliable)
     {
-        if (context.Direction == Direction.ToServer)
+        if (context.Direction == Direction.Outbound)
         {
             context.Add(new Undecoded(context.Time, context.Direction, context.Connection, context.Tick, linkId, "link id from the client"));
             return false;

@@ -267,7 +267,7 @@ public sealed class BattleReport
         var fought = taken.Keys
             .Where(key => key.Enemy.Length > 0)
             .Select(key => (key.Enemy, key.Skill))
-            .Concat(castCounts.Keys)
+            .Concat<(string Enemy, string Skill)>(castCounts.Keys)
             .Distinct()
             .Select(key =>
             {

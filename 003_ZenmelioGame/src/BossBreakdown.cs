@@ -82,7 +82,7 @@ public static class BossBreakdown
                     foreach (var group in fight.Groups.Where(group => group.Enemy == boss && player(fight, group.ActorId)))
                     {
                         var name = label(fight, group.ActorId);
-                        if (group.Kind == MeterKind.Dealt)
+                        if (group.Kind == MeterKind.Damage)
                         {
                             if (party.Contains(name))
                             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zenmelio.Protocol.Networking.Models;
 
 namespace Zenmelio.Game;
 

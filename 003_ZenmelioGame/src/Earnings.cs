@@ -173,6 +173,9 @@ public sealed partial class Earnings
     }
     DateTime? _pausedAt;
 
+    /// <summary>True while a <see cref="SetPaused"/> with true is in force.</summary>
+    public bool Paused => _pausedAt is not null;
+
     /// <summary>
     /// Remaining exp to the coming level-up given the session rate, and how long at that rate
     /// (null when the rate is still zero). Null when the TNL table is unknown or there is no reading.

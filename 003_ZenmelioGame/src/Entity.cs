@@ -45,6 +45,6 @@ public sealed class Entity(int id)
     public bool IsBoss => Rank == MonsterRank.Boss;
 
     /// <summary>A boss or an elite.</summary>
-    public bool IsBossLike => Rank is MonsterRank.Boss or MonsterRank.Elite;
+    public bool IsBossLike => Rank is MonsterRank.Boss or MonsterRank.MiniBoss;
     public override string ToString() => $"{Kind} #{Id} {Name ?? MonsterId ?? "?"}";
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Zenmelio.Protocol.Metadata;
 
 namespace Zenmelio.Game
 {

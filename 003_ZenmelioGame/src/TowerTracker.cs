@@ -95,7 +95,7 @@ public sealed partial class TowerTracker
     {
         switch (gameEvent)
         {
-            case TowerUpdate { Floor: > 0 } update when update.State is TowerState.Entering or TowerState.Challenging || update.InTower == true:
+            case TowerUpdate { Floor: > 0 } update when update.State is TowerState.Accept or TowerState.InRun || update.InTower == true:
                 Floor(update.Floor!.Value, update.Time, null);
                 if (update.Finished)
                     Finish(update.Time);

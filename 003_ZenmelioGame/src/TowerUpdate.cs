@@ -13,6 +13,6 @@ public sealed record TowerUpdate(
     DateTime Time,
     int? Floor,
     TowerState? State,
-    bool Finished,
-    bool? InTower
+    bool Finished = false,
+    bool? InTower = null
 ) : GameEvent(Time);

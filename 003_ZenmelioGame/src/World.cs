@@ -468,7 +468,7 @@ public sealed class World
     private static void Move(Entity entity, byte[] data, DateTime time)
     {
         var estimate = TransformUpdate.Read(data, entity.Position ?? new System.Numerics.Vector3(float.NaN, float.NaN, float.NaN));
-        if (estimate == null || estimate.Value.CanTeleport)
+        if (estimate == null)
         {
             return;
         }
@@ -477,7 +477,7 @@ public sealed class World
         {
             entity.Position = estimate.Value.Position;
         }
-        else if (estimate.Value.YawGiven || estimate.Value.AttachmentGiven)
+        else if (estimate.Value.Yaw is not null || estimate.Value.Child)
         {
             // A turn or attachment update carries its position without a full translation.
             entity.Position = estimate.Value.Position;
@@ -666,13 +666,13 @@ public sealed class World
                 output.Add(Character(time, changed));
                 break;
             case "RequestVendorItemList_T" when args["pageJson"] is string page:
-                output.Add(new MarketReceived(time, MarketMessage.VendorPage, page));
+                output.Add(new MarketReceived(time, MarketMessage.Search, page));
                 break;
             case "RequestVendingStallListings_T" when args["listingsJson"] is string listings:
-                output.Add(new MarketReceived(time, MarketMessage.StallListings, listings));
+                output.Add(new MarketReceived(time, MarketMessage.Stall, listings));
                 break;
             case "RequestVendingOverview_T" when args["responseJson"] is string overview:
-                output.Add(new MarketReceived(time, MarketMessage.StallOverview, overview));
+                output.Add(new MarketReceived(time, MarketMessage.Overview, overview));
                 break;
             // A UI scene's life is the server's to say: it opens it and tears it down.
             case "BeginTrade_T":
@@ -682,10 +682,10 @@ public sealed class World
                 output.Add(new GameUiChanged(time, GameUi.Trade, false));
                 break;
             case "GuildStorageLockResult_T" when args["acquired"] is true:
-                output.Add(new GameUiChanged(time, GameUi.Storage, true));
+                output.Add(new GameUiChanged(time, GameUi.GuildStorage, true));
                 break;
             case "GuildStorageBatchResult_T" when args["closeStorage"] is true:
-                output.Add(new GameUiChanged(time, GameUi.Storage, false));
+                output.Add(new GameUiChanged(time, GameUi.GuildStorage, false));
                 break;
             case "ChatRoomJoined_T":
                 output.Add(new GameUiChanged(time, GameUi.ChatRoom, true));
@@ -723,7 +723,7 @@ public sealed class World
                 break;
             // Closing a UI scene is the client's own request.
             case "Guild_CloseStorage_S":
-                output.Add(new GameUiChanged(time, GameUi.Storage, false));
+                output.Add(new GameUiChanged(time, GameUi.GuildStorage, false));
                 break;
             case "ChatRoom_Leave_S" or "ChatRoom_Close_S":
                 output.Add(new GameUiChanged(time, GameUi.ChatRoom, false));
@@ -738,7 +738,7 @@ public sealed class World
             case "RequestPartyList_S" or "SpeakToNPC_S" or "RequestVendorItemList_S"
                 or "RequestVendingStallListings_S" or "RequestVendingOverview_S" or "RequestLeaderboard_Rpc"
                 or "Guild_RequestRefresh_S" or "Guild_Browse_S" or "Inspect":
-                output.Add(new GameUiChanged(time, GameUi.ReadOnlyMarket, true));
+                output.Add(new GameUiChanged(time, GameUi.Other, true));
                 break;
         }
     }
@@ -895,7 +895,7 @@ public sealed class World
             RoundsA: AsInt(match["RoundsA"]) ?? 0, RoundsB: AsInt(match["RoundsB"]) ?? 0,
             ScoreToWin: AsInt(match["ScoreToWin"]) ?? 0,
             ScoreA: AsInt(match["ScoreA"]) ?? 0, ScoreB: AsInt(match["ScoreB"]) ?? 0,
-            End: end,
+            TimerEnd: end,
             PointOwners: owners?.Select(point => AsInt(point) ?? -1).ToList() ?? new List<int>(),
             TeamA: Roster(match["TeamA"]), TeamB: Roster(match["TeamB"]), Stats: rows,
             ReadyCount: AsInt(match["ReadyCount"]) ?? 0);

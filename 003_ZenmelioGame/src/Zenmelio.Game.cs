@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Zenmelio.Capture;
-using Zenmelio.Protocol.Metadata;
-using Zenmelio.Protocol.Packet;
 
 namespace Zenmelio.Game
 {
