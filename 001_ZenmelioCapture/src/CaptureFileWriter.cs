@@ -73,7 +73,13 @@ public sealed class CaptureFileWriter : IDisposable
                     var channel = reader.ReadByte();
                     var key = reader.ReadString();
                     var length = reader.ReadInt32();
-                    record = new TransportMessage(time, direction, key, delivery, channel, reader.ReadBytes(length));
+                    var payload = reader.ReadBytes(length);
+                    if (payload.Length != length)
+                    {
+                        throw new EndOfStreamException();
+                    }
+
+                    record = new TransportMessage(time, direction, key, delivery, channel, payload);
                 }
                 else
                 {

@@ -26,7 +26,7 @@ internal sealed class ChannelOrder(Delivery delivery)
     {
         switch (delivery)
         {
-            case Delivery.Unreliable:
+            case Delivery.ReliableUnordered:
                 if (!Remember(sequence)) return;
                 deliver(payload, time);
                 break;
