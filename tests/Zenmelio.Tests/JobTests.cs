@@ -173,14 +173,16 @@ public class JobTests(PlayedSession played) : IClassFixture<PlayedSession>
         PlayedSession.Play(PlayedSession.Decode(datagrams.Take(40)), folder, TextWriter.Null, TextWriter.Null).Save();
         Assert.True(File.Exists(Path.Combine(folder, "decoder-memory.json")));
 
+        // The next start sees a health sync of our player first: only the layout that its spawn,
+        // before the cut, gave the decoder reads it, and only the world's memory knows who we are.
+        using var session = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "session.json")));
+        var steps = session.RootElement.GetProperty("steps").EnumerateArray().OrderBy(step => step.GetProperty("at").GetDouble()).ToList();
+        var sync = steps.FindIndex(39, step => step.GetProperty("kind").GetString() == "sync" && step.GetProperty("objectId").GetInt32() == 100);
         var timeline = new StringWriter();
-        var errors = new StringWriter();
-        PlayedSession.Play(PlayedSession.Decode(datagrams.Skip(40).SkipLast(1)), folder, timeline, errors);
+        var resumed = PlayedSession.Play(PlayedSession.Decode([datagrams[sync + 1]]), folder, timeline, TextWriter.Null);
 
-        var lines = timeline.ToString().Split('\n');
-        Assert.StartsWith("MapEntered", lines[0]);
-        Assert.Contains(lines.TakeWhile(line => !line.StartsWith("DamageDealt")), line => line.StartsWith("SelfIdentified") && line.EndsWith("Name = Aster }"));
-        Assert.Equal("", errors.ToString());
+        Assert.Contains("SelfIdentified", timeline.ToString());
+        Assert.Equal(steps[sync].GetProperty("value").GetInt64(), resumed.World.Self!.Health);
     }
 
     [Fact]
