@@ -32,17 +32,7 @@ public static class Program
             Option(args, "--data") ?? "zenmelio-data", output, errors);
         if (command == "replay")
         {
-            foreach (var record in CaptureFileWriter.Read(args[1]))
-            {
-                if (record is TransportMessage message)
-                {
-                    pipeline.Message(message);
-                }
-                else if (record is ConnectionEvent change)
-                {
-                    pipeline.Connection(change);
-                }
-            }
+            pipeline.Replay(CaptureFileWriter.Read(args[1]));
         }
         else
         {

@@ -56,18 +56,7 @@ public sealed class PlayedSession
     public static Pipeline Play(IEnumerable<object> records, string folder, TextWriter timeline, TextWriter errors)
     {
         var pipeline = new Pipeline(Data, folder, timeline, errors);
-        foreach (var record in records)
-        {
-            if (record is TransportMessage message)
-            {
-                pipeline.Message(message);
-            }
-            else
-            {
-                pipeline.Connection((ConnectionEvent)record);
-            }
-        }
-
+        pipeline.Replay(records);
         return pipeline;
     }
 
