@@ -203,6 +203,7 @@ public class JobTests(PlayedSession played) : IClassFixture<PlayedSession>
         var saved = CombatLog.Load(Assert.Single(Directory.GetFiles(Path.Combine(played.Folder, "logs"), "*.json")));
         Assert.NotEmpty(saved!.Fights);
         Assert.Equal("Vex", Assert.Single(saved.Fights.SelectMany(fight => fight.Deaths)).Victim);
+        Assert.Equal(["霜湖谷"], saved.Zones);
     }
 
     [Fact]
@@ -237,6 +238,7 @@ public class JobTests(PlayedSession played) : IClassFixture<PlayedSession>
             earnings.GetProperty("Kills").GetInt32(), earnings.GetProperty("LevelUps").GetInt32()));
         Assert.Equal((2, 6800), (wolves.GetProperty("Kills").GetInt32(), wolves.GetProperty("Exp").GetInt64()));
         Assert.Equal(1571470, earnings.GetProperty("LevelUp").GetProperty("Exp").GetInt64());
+        Assert.Equal(560 + 600, earnings.GetProperty("SelfHealing").GetInt64());
         Assert.Equal(3, earnings.GetProperty("Party")[0].GetProperty("Members").GetInt32());
         Assert.Equal(4, earnings.GetProperty("Days")[0].GetProperty("Kills").GetInt32());
         Assert.Equal(["Wolf Pelt", "Rime Core", "Frost Crystal"], Summary("Drops").EnumerateArray().Select(drop => drop.GetProperty("Name").GetString()));
