@@ -4,7 +4,7 @@ using System.Text;
 namespace SpiritVale;
 
 /// <summary>Writes little-endian wire data the way <c>Zenmelio.Protocol.WireReader</c> reads it.</summary>
-internal sealed class WireWriter
+public sealed class WireWriter
 {
     private readonly MemoryStream _stream = new();
     private readonly BinaryWriter _writer; // BinaryWriter is little-endian on every platform.

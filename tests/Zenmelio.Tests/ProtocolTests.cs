@@ -1,4 +1,4 @@
-using System.Text;
+using SpiritVale;
 using Zenmelio.Capture;
 using Zenmelio.Protocol;
 using Record = Zenmelio.Protocol.Record;
@@ -199,50 +199,57 @@ public class ProtocolTests
 
     private static FieldShape Field(string name, string typeName) => new() { Name = name, TypeName = typeName };
 
+    /// <summary>The stand-in game's wire writer, chained.</summary>
     private sealed class Bytes
     {
-        private readonly List<byte> _data = [];
+        private readonly WireWriter _writer = new();
 
-        public int Length => _data.Count;
+        public int Length => _writer.Length;
 
         public Bytes U8(params int[] values)
         {
-            _data.AddRange(values.Select(value => (byte)value));
+            foreach (var value in values)
+            {
+                _writer.U8((byte)value);
+            }
+
             return this;
         }
 
-        public Bytes U16(int value) => U8(value, value >> 8);
+        public Bytes U16(int value)
+        {
+            _writer.U16((ushort)value);
+            return this;
+        }
 
-        public Bytes U32(uint value) => U16((int)value).U16((int)(value >> 16));
+        public Bytes U32(uint value)
+        {
+            _writer.U32(value);
+            return this;
+        }
 
         public Bytes VarS(long value)
         {
-            var packed = (ulong)((value << 1) ^ (value >> 63));
-            for (; packed >= 0x80; packed >>= 7)
-            {
-                _data.Add((byte)(packed | 0x80));
-            }
-
-            _data.Add((byte)packed);
+            _writer.VarS(value);
             return this;
         }
 
         public Bytes Str(string text)
         {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            return VarS(bytes.Length).Raw(bytes);
+            _writer.String(text);
+            return this;
         }
 
         public Bytes Raw(Bytes other) => Raw(other.ToArray());
 
         public Bytes Raw(byte[] bytes)
         {
-            _data.AddRange(bytes);
+            _writer.Raw(bytes);
             return this;
         }
 
         public Bytes Counted(Bytes inner) => VarS(inner.Length).Raw(inner);
 
-        public byte[] ToArray() => [.. _data];
+        public byte[] ToArray() => _writer.ToArray();
     }
 }

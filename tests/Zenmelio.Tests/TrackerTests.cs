@@ -1,5 +1,5 @@
 using System.Numerics;
-using System.Text;
+using SpiritVale;
 using Zenmelio.Capture;
 using Zenmelio.Game;
 using Zenmelio.Protocol;
@@ -513,43 +513,31 @@ public class TrackerTests
     /// <summary>A record as the decoder would give it, from a tiny in-code shape.</summary>
     private static Record Rec(params (string Name, object Value)[] members)
     {
-        var bytes = new List<byte>();
-        var shape = Shape("", members, bytes);
-        var reader = new WireReader(bytes.ToArray());
+        var writer = new WireWriter();
+        var shape = Shape("", members, writer);
+        var reader = new WireReader(writer.ToArray());
         Assert.True(ValueDecoder.TryDecode(shape, ref reader, out var value, out _));
         return (Record)value!;
     }
 
-    private static FieldShape Shape(string name, object value, List<byte> bytes)
+    private static FieldShape Shape(string name, object value, WireWriter writer)
     {
         switch (value)
         {
             case int number:
-                Var(bytes, number);
+                writer.VarS(number);
                 return new FieldShape { Name = name, Codec = "packedInt32" };
             case string text:
-                Var(bytes, Encoding.UTF8.GetByteCount(text));
-                bytes.AddRange(Encoding.UTF8.GetBytes(text));
+                writer.String(text);
                 return new FieldShape { Name = name, Codec = "stringUtf8Packed" };
             case ValueTuple<string, object>[] members:
-                return new FieldShape { Name = name, Fields = members.Select(member => Shape(member.Item1, member.Item2, bytes)).ToList() };
+                return new FieldShape { Name = name, Fields = members.Select(member => Shape(member.Item1, member.Item2, writer)).ToList() };
             case List<ValueTuple<string, object>[]> rows:
-                Var(bytes, rows.Count);
-                return new FieldShape { Name = name, Fields = rows.Select(row => Shape(name, row, bytes)).ToList()[0].Fields, Repeated = true };
+                writer.VarS(rows.Count);
+                return new FieldShape { Name = name, Fields = rows.Select(row => Shape(name, row, writer)).ToList()[0].Fields, Repeated = true };
             default:
                 throw new ArgumentException(value.GetType().Name);
         }
-    }
-
-    private static void Var(List<byte> bytes, long value)
-    {
-        var zigzag = (ulong)((value << 1) ^ (value >> 63));
-        do
-        {
-            bytes.Add((byte)(zigzag & 0x7F | (zigzag > 0x7F ? 0x80UL : 0UL)));
-            zigzag >>= 7;
-        }
-        while (zigzag > 0);
     }
 
     /// <summary>A world filled the way the decoder fills it, on one connection.</summary>
