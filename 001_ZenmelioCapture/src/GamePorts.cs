@@ -10,6 +10,7 @@ public static class GamePorts
     public const string GameProcessName = "SpiritVale";
     private const int AfInet = 2;
     private const int UdpTableOwnerPid = 1;
+    private const uint ErrorInsufficientBuffer = 122;
 
     [DllImport("iphlpapi.dll", SetLastError = true)]
     private static extern uint GetExtendedUdpTable(
@@ -64,7 +65,15 @@ public static class GamePorts
         var buffer = Marshal.AllocHGlobal(size);
         try
         {
-            if (GetExtendedUdpTable(buffer, ref size, false, AfInet, UdpTableOwnerPid, 0) != 0)
+            uint result;
+
+            // A socket opened since the sizing call grows the table, and the new size comes back.
+            while ((result = GetExtendedUdpTable(buffer, ref size, false, AfInet, UdpTableOwnerPid, 0)) == ErrorInsufficientBuffer)
+            {
+                buffer = Marshal.ReAllocHGlobal(buffer, size);
+            }
+
+            if (result != 0)
             {
                 yield break;
             }
