@@ -132,7 +132,7 @@ public sealed class FishNetDecoder
 
             DecodeStream(ref reader, context, Reliable(message.Delivery));
         }
-        catch (WireException decodeException)
+        catch (Exception decodeException) when (decodeException is WireException or OverflowException)
         {
             events.Add(new Undecoded(message.Time, message.Direction, message.ConnectionKey, context.Tick, context.PacketId, decodeException.Message));
         }

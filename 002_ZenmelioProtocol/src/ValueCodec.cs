@@ -31,7 +31,7 @@ public static class ValueDecoder
         return new DecodedValues(values, true);
     }
 
-    /// <remarks>Returns false when the value could not be decoded; a value of which only the leading fields decoded is returned with complete set false and a <see cref="Record"/> whose Partial flag is set.</remarks>
+    /// <remarks>Returns false when the value could not be decoded; a value of which only the leading fields decoded is returned with complete set false and a <see cref="Record"/> whose Partial flag is set, or a list that ends in one.</remarks>
     public static bool TryDecode(FieldShape shape, ref WireReader reader, out object? value, out bool complete)
     {
         try { value = Decode(shape, ref reader); complete = true; return true; }
@@ -52,7 +52,8 @@ public static class ValueDecoder
             for (int i = 0; i < count; i++)
             {
                 object? entryKey = Leaf(key, ref reader);
-                pairs.Add(new KeyValuePair<object, object?>(entryKey, DecodeSingle(shape, ref reader)));
+                try { pairs.Add(new KeyValuePair<object, object?>(entryKey, DecodeSingle(shape, ref reader))); }
+                catch (PartialRecordException partial) { pairs.Add(new KeyValuePair<object, object?>(entryKey, partial.Record)); throw new PartialRecordException(pairs); }
             }
             return pairs;
         }
@@ -62,7 +63,8 @@ public static class ValueDecoder
             if (count < 0) return null;
             if (count > MaxElements) throw new WireException($"list of {count} elements");
             var list = new List<Object?>(Math.Min(count, 256));
-            for (int i = 0; i < count; i++) list.Add(DecodeSingle(shape, ref reader));
+            try { for (int i = 0; i < count; i++) list.Add(DecodeSingle(shape, ref reader)); }
+            catch (PartialRecordException partial) { list.Add(partial.Record); throw new PartialRecordException(list); }
             return list;
         }
         return DecodeSingle(shape, ref reader);
@@ -166,9 +168,9 @@ public static class ValueDecoder
     };
 
     private sealed class StopException : Exception;
-    private sealed class PartialRecordException(Record record) : Exception
+    private sealed class PartialRecordException(object record) : Exception
     {
-        public Record Record { get; } = record;
+        public object Record { get; } = record;
     }
 }
 
@@ -212,8 +214,11 @@ public sealed class DecodedValues(IReadOnlyList<KeyValuePair<string, object?>> v
         long value => value,
         int value => value,
         ulong value when value <= long.MaxValue => (long)value,
+        uint value => value,
         byte value => value,
+        sbyte value => value,
         ushort value => value,
+        short value => value,
         _ => null,
     };
 

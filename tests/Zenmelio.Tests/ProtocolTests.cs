@@ -69,6 +69,15 @@ public class ProtocolTests
     }
 
     [Fact]
+    public void IntegerReadsUnsignedAndShortIntegers()
+    {
+        var reader = new WireReader([0x05, 0xFE, 0xFF, 0xFD]);
+        var values = ValueDecoder.DecodeAll([Field("u", "UInt32"), Field("s", "Int16"), Field("b", "SByte")], ref reader);
+
+        Assert.Equal((5L, -2L, -3L), (values.Integer("u"), values.Integer("s"), values.Integer("b")));
+    }
+
+    [Fact]
     public void NullableWrapperUnwrapsItsValueAndItsFlagByteMeansNull()
     {
         var shape = new FieldShape { Name = "n", TypeName = "Nullable`1[[Int32]]", Nullable = true, Fields = [Field("Value", "Int32")] };
@@ -128,6 +137,10 @@ public class ProtocolTests
 
         var truncated = Assert.IsType<Undecoded>(Assert.Single(Decode(new Bytes().U16(11).VarS(5).U8(1))));
         Assert.Equal(11, truncated.PacketId);
+
+        // A length past the int range cannot be skipped either.
+        var oversized = Assert.IsType<Undecoded>(Assert.Single(Decode(new Bytes().U16(20).U32(0).U32(uint.MaxValue))));
+        Assert.Equal(20, oversized.PacketId);
     }
 
     [Fact]
