@@ -302,7 +302,7 @@ public sealed class BattleReport
                 foreach (var (actorId, values) in lines)
                     if (BattleReport.IsPlayer(fight, actorId) && party.Contains(BattleReport.NameOf(fight, actorId)))
                     {
-                        var offset = (int)((fight.Start - from).TotalSeconds / BattleReport.BucketSeconds);
+                        var offset = (int)Math.Floor((fight.Start - from).TotalSeconds / BattleReport.BucketSeconds);
                         for (var i = 0; i < values.Count; i++)
                         {
                             var at = offset + i;

@@ -83,7 +83,7 @@ public sealed class BossSummons
     /// </summary>
     public void NewRound()
     {
-        Round = _all.Count == 0 ? Round + 1 : _all.Max(summon => summon.Round) + 1;
+        Round = Math.Max(Round, _all.Count == 0 ? 0 : _all.Max(summon => summon.Round)) + 1;
         _dirty = true;
         Changed?.Invoke();
     }
@@ -269,7 +269,11 @@ public sealed class BossSummons
             _all.AddRange(found.Summons);
             Round = Math.Max(1, found.Round);
         }
-        catch (Exception) { }
+        catch (Exception)
+        {
+            // A log that does not read is set aside whole, so that the next save does not write over it.
+            try { File.Move(_file, _file + ".bad", overwrite: true); } catch (Exception) { }
+        }
     }
 
     /// <summary>Writes the log when something changed, dropping summons older than
@@ -277,7 +281,6 @@ public sealed class BossSummons
     public void Save()
     {
         if (!_dirty || _file == null) return;
-        _dirty = false;
         try
         {
             var cutoff = DateTime.Now.AddDays(-180);
@@ -285,6 +288,7 @@ public sealed class BossSummons
 
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
             File.WriteAllText(_file, JsonSerializer.Serialize(new Saved(Round, _all), _json));
+            _dirty = false;
         }
         catch (Exception) { }
     }

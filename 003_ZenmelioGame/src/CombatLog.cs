@@ -75,6 +75,7 @@ public sealed class CombatLog
         _recentHits.Clear();
         _healCasts.Clear();
         _casts.Clear();
+        _resets.Clear();
     }
 
     private readonly Dictionary<(string, string), CastTally> _casts = [];
@@ -602,7 +603,7 @@ public sealed class CombatLog
                 Total = group.Sum(g => g.Total),
                 Hits = group.Sum(g => g.Hits),
                 MaxHit = group.Max(g => g.MaxHit),
-                Victims = group.Max(g => Math.Max(g.Victims, g.VictimIds?.Count ?? 0)),
+                Victims = group.Where(g => Math.Max(g.Victims, g.VictimIds?.Count ?? 0) > 0).Select(g => g.ActorId).Distinct().Count(),
             })
             .OrderByDescending(group => group.Total).Take(limit).ToList();
     }

@@ -587,10 +587,10 @@ public sealed class World
             case "ChannelList_T":
                 // The indices are 0-based (-1 for none); channels are reported 1-based.
                 output.Add(new InstanceInfo(time, args["instanceId"] as string,
-                    AsInt(args["currentIndex"]) is { } current ? current + 1 : null,
+                    AsInt(args["currentIndex"]) is { } current && current >= 0 ? current + 1 : null,
                     null, null));
                 output.Add(new ChannelListed(time,
-                    AsInt(args["currentIndex"]) is { } cur ? cur + 1 : null,
+                    AsInt(args["currentIndex"]) is { } cur && cur >= 0 ? cur + 1 : null,
                     AsInt(args["pvpIndex"]) is { } pvp && pvp >= 0 ? pvp + 1 : null));
                 break;
             case "TraverseActive" when AsInt(args["mapId"]) is { } mapId:
@@ -930,6 +930,7 @@ public sealed class World
             double d => d,
             float f => f,
             int i => i,
+            long l => l,
             _ => null,
         };
     }

@@ -122,6 +122,18 @@ public class CombatTests
     }
 
     [Fact]
+    public void WorstEnemySkillCountsEachPlayerItHit()
+    {
+        var world = Scene();
+        var log = new CombatLog(null);
+        Feed(log, world, Hit(2, Golem, Ann, 50, "Smash", CombatSide.Enemy), Hit(3, Golem, Bob, 60, "Smash", CombatSide.Enemy),
+            Hit(4, Golem, Ann, 70, "Smash", CombatSide.Enemy));
+
+        var worst = Assert.Single(CombatLog.WorstEnemySkills([log.CurrentFight!], 5));
+        Assert.Equal(("Smash", "Golem", 180L, 3, 2), (worst.SkillId, worst.Enemy, worst.Total, worst.Hits, worst.Victims));
+    }
+
+    [Fact]
     public void FlushSavesTheSessionAsJsonInItsFolderKeepingTheNewestSessions()
     {
         var folder = Path.Combine(Path.GetTempPath(), "zenmelio-" + Guid.NewGuid().ToString("N"));

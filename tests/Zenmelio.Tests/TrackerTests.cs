@@ -139,6 +139,19 @@ public class TrackerTests
     }
 
     [Fact]
+    public void SummonLogThatDoesNotReadIsSetAsideNotWrittenOver()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "summons.json");
+        File.WriteAllText(file, "{\"Round\":3,\"Summons\":[{");
+        var summons = new BossSummons(file, ["Dragon"]);
+        summons.Consume(new ConsumableUsed(DateTime.UtcNow, "Lure Dragon", 1), new World());
+        summons.Save();
+
+        Assert.Equal("{\"Round\":3,\"Summons\":[{", File.ReadAllText(file + ".bad"));
+        Assert.Single(new BossSummons(file, []).All);
+    }
+
+    [Fact]
     public void LuredBossAppearingInAPackIsSomeoneElsesSummon()
     {
         var stage = new Stage(T0);
