@@ -1,5 +1,5 @@
 /*
- * Stand-in for Windows' iphlpapi.dll on Linux, for GamePorts (001_ZenmelioCapture/src/GamePorts.cs).
+ * Stand-in for Windows' iphlpapi.dll on Linux, for GamePorts (Capture/GamePorts.cs).
  * Only GetExtendedUdpTable with AF_INET (2) and UDP_TABLE_OWNER_PID (1) is provided.
  * It reads /proc/net/udp, finds each socket's owning pid through the socket:[inode]
  * links under /proc/[pid]/fd, and answers in MIB_UDPTABLE_OWNER_PID layout:
