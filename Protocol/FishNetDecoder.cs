@@ -278,7 +278,7 @@ public sealed class FishNetDecoder
         var objectId = checked((int)reader.VarS());
         var collectionId = reader.U16();
         reader.VarS(); // InitializeOrder
-        var hash = checked((int)reader.VarS());
+        var owner = checked((int)reader.VarS());
         var transformFlags = reader.U8();
         Vector3? position = null;
         if ((transformFlags & TransformPosition) != 0)
@@ -298,21 +298,21 @@ public sealed class FishNetDecoder
         }
 
         ulong? scene = null;
-        int? collection = null;
+        int? prefabId = null;
         if ((flags & SpawnScene) != 0)
         {
             scene = reader.U64();
         }
         else
         {
-            collection = checked((int)reader.VarS());
+            prefabId = checked((int)reader.VarS());
         }
 
         reader.Skip(checked((int)reader.U32()));
         var links = reader.Take(reader.U16());
         var values = reader.Take(checked((int)reader.U32()));
 
-        var prefab = collection is int prefabIndex ? _schema.Prefab(collectionId, prefabIndex) : null;
+        var prefab = prefabId is int prefabIndex ? _schema.Prefab(collectionId, prefabIndex) : null;
         var state = context.State;
         state.RemoveObject(objectId);
         var net = new NetObject(objectId, prefab);
@@ -348,7 +348,7 @@ public sealed class FishNetDecoder
             }
         }
 
-        context.Add(new ObjectSpawned(context.Time, context.Direction, context.Connection, context.Tick, objectId, hash, prefab, collection, scene, syncValues, position));
+        context.Add(new ObjectSpawned(context.Time, context.Direction, context.Connection, context.Tick, objectId, owner, prefab, prefabId, scene, syncValues, position));
     }
 
     private static void DecodeDespawn(ref WireReader reader, Context context)
