@@ -434,11 +434,11 @@ public sealed class FishNetDecoder
         if (!context.State.Links.TryGetValue(linkId, out var link))
         {
             // The id was never registered by a spawn this decoder saw.
-            var unreliable = reliable ? new WireReader(reader.Take(reader.Count())) : reader;
-            var decoded = DecodeUnregisteredLink(ref unreliable, context, linkId, bounded: reliable);
+            var callReader = reliable ? new WireReader(reader.Take(reader.Count())) : reader;
+            var decoded = DecodeUnregisteredLink(ref callReader, context, linkId, bounded: reliable);
             if (!reliable)
             {
-                reader = unreliable;
+                reader = callReader;
             }
 
             return reliable || decoded;
@@ -568,8 +568,8 @@ public sealed class FishNetDecoder
         {
             if (_dumped++ < 3)
             {
-                var d = reader;
-                Console.Error.WriteLine($"RAW {shape.Name}: {Convert.ToHexString(d.Take(d.Remaining))}");
+                var showing = reader;
+                Console.Error.WriteLine($"RAW {shape.Name}: {Convert.ToHexString(showing.Take(showing.Remaining))}");
             }
         }
 
