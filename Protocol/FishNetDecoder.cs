@@ -329,7 +329,7 @@ public sealed class FishNetDecoder
                 var id = linkReader.U16();
                 var linkHash = linkReader.U16();
                 var kind = (RpcKind)linkReader.U16();
-                state.Links[id] = new Link(objectId, component, (int)linkHash, kind);
+                state.Links[id] = new Link(objectId, component, linkHash, kind);
                 _ = state.GuessedLinks.Remove(id);
                 _ = state.LinkGuessFailures.Remove(id);
                 net.LinkIds.Add(id);
