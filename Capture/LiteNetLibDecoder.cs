@@ -41,9 +41,9 @@ public sealed class LiteNetLibDecoder
             return;
         }
 
-        byte flags = (byte)(packet[0] & 0x1F);
+        byte kind = (byte)(packet[0] & 0x1F);
         bool fragmented = (packet[0] & 0x80) != 0;
-        switch (flags)
+        switch (kind)
         {
             case KindUnreliable:
                 if (packet.Length > 1)
