@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace Zenmelio.Capture;
 
 /// <summary>
@@ -9,7 +7,7 @@ namespace Zenmelio.Capture;
 /// </summary>
 internal sealed class ChannelOrder(Delivery delivery)
 {
-    /// <summary>LiteNet-Lib's reliable sequences, and the wraparound window it uses.</summary>
+    /// <summary>LiteNetLib's reliable sequences, and the wraparound window it uses.</summary>
     public const int SequenceModulo = 32768;
     public const int Window = 64;
     public static readonly TimeSpan GapTimeout = TimeSpan.FromSeconds(1);
