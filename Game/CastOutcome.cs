@@ -1,5 +1,3 @@
-using Zenmelio.Protocol;
-
 namespace Zenmelio.Game;
 
 public enum CastOutcome : byte { Completed, Cancelled, Interrupted }

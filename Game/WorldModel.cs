@@ -1,5 +1,3 @@
-using Zenmelio.Protocol;
-
 namespace Zenmelio.Game;
 
 public enum LootRarity : byte { Common, Rare, Unique, Legendary }
