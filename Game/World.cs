@@ -346,7 +346,7 @@ public sealed class World
             entity.Kind = KindOfBehaviour(value.Behaviour);
         }
 
-        var before = entity.Name;
+        var beforeName = entity.Name;
         var beforeRank = entity.Rank;
         switch (value.Behaviour, value.Field?.Name)
         {
@@ -418,7 +418,7 @@ public sealed class World
                 entity.Level = statusLevel;
                 break;
             case ("LootDrop", "Lock") when value.Value is Record lootLock:
-                entity.LootOwner = lootLock["PlayerId"] as string is { Length: > 0 } loot ? loot : null;
+                entity.LootOwner = lootLock["PlayerId"] as string is { Length: > 0 } playerId ? playerId : null;
                 entity.LootParty = AsInt(lootLock["PartyId"]);
                 break;
             case ("LootDrop", "Dto") when value.Value is Record dto:
@@ -458,7 +458,7 @@ public sealed class World
         }
 
         // A new name or rank is announced.
-        if (announce && (entity.Name != before || entity.Rank != beforeRank))
+        if (announce && (entity.Name != beforeName || entity.Rank != beforeRank))
         {
             output.Add(new EntityUpdated(time, entity));
         }
@@ -613,7 +613,7 @@ public sealed class World
                     AsInt(match["State"]) is { } towerState ? (TowerState)(byte)towerState : null));
                 break;
             case "PvpUpdateMatch":
-                output.Add(new PvpMatchUpdated(time, args["match"] is Record m ? PvpMatch(m) : null));
+                output.Add(new PvpMatchUpdated(time, args["match"] is Record pvpMatch ? PvpMatch(pvpMatch) : null));
                 break;
             case "UpdateSession" when args["next"] is Record session:
                 output.Add(new PvpSessionChanged(time, AsInt(session["State"]) ?? 0, AsInt(session["Mode"]) ?? 0,
@@ -832,9 +832,9 @@ public sealed class World
                 party["Region"] as string,
                 AsInt(own["MapId"]) is >= 0 and var mapId ? mapId : null));
             // Only before any map has been confirmed; never overrides a confirmed arrival.
-            if (AsInt(own["MapId"]) is >= 0 and var field && _mapId is null)
+            if (AsInt(own["MapId"]) is >= 0 and var ownMapId && _mapId is null)
             {
-                _mapId = field;
+                _mapId = ownMapId;
             }
         }
     }
