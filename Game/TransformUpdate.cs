@@ -80,13 +80,13 @@ public static class TransformUpdate
         var i = Small(20);
         var j = Small(10);
         var k = Small(0);
-        var sum = Math.Sqrt(Math.Max(0, 1.0 - i * i - j * j - k * k));
+        var missingPart = Math.Sqrt(Math.Max(0, 1.0 - i * i - j * j - k * k));
         var q = new double[4];
         var n = 0;
         var part = new[] { i, j, k };
 
         for (var at = 0; at < 4; at++)
-            q[at] = at == missing ? sum : part[n++];
+            q[at] = at == missing ? missingPart : part[n++];
 
         var (x, y, z, w) = (q[0], q[1], q[2], q[3]);
 
