@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Zenmelio.Capture;
-
 namespace Zenmelio.Game
 {
     public sealed record LogRow(int ActorId, ActorInfo Actor, long Total, double PerSecond, double Share,
