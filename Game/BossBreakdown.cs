@@ -46,7 +46,7 @@ public static class BossBreakdown
         var fought = fights.SelectMany(fight => fight.Bosses.Concat(fight.Groups.Select(group => group.Enemy))).Where(bosses.Contains).Distinct().ToList();
         // Only bosses killed within the range; a boss without any logged kill
         // is kept when it cast within the range or never cast at all.
-        bool fightedHere(string boss)
+        bool foughtHere(string boss)
         {
             var kills = fights.SelectMany(fight => fight.Kills.Where(kill => kill.MonsterId == boss)).Select(kill => kill.Time).ToList();
             if (kills.Count > 0)
@@ -57,7 +57,7 @@ public static class BossBreakdown
             return casts.Count == 0 || casts.Any(time => time >= from && time <= to);
         }
 
-        fought = fought.Where(fightedHere).ToList();
+        fought = fought.Where(foughtHere).ToList();
         var bossFights = new List<BossFight>();
         foreach (var boss in fought)
         {
@@ -73,11 +73,11 @@ public static class BossBreakdown
             }
             for (var round = 0; round < groups.Count; round++)
             {
-                var rounds = groups[round];
+                var roundFights = groups[round];
                 var dealt = new Dictionary<string, (long Total, int Hits, int Crits, long MaxHit, Dictionary<string, long> Skills)>();
                 var taken = new Dictionary<string, long>();
-                var firsts = new Dictionary<string, (int Casts, int Hits, long Total, long MaxHit, HashSet<string> Targets)>();
-                foreach (var fight in rounds)
+                var skills = new Dictionary<string, (int Casts, int Hits, long Total, long MaxHit, HashSet<string> Targets)>();
+                foreach (var fight in roundFights)
                 {
                     foreach (var group in fight.Groups.Where(group => group.Enemy == boss && player(fight, group.ActorId)))
                     {
@@ -98,36 +98,36 @@ public static class BossBreakdown
                                 taken[name] = taken.GetValueOrDefault(name) + group.Total;
                             }
 
-                            var current = firsts.GetValueOrDefault(group.SkillId, (Casts: 0, Hits: 0, Total: 0L, MaxHit: 0L, Targets: new HashSet<string>()));
+                            var current = skills.GetValueOrDefault(group.SkillId, (Casts: 0, Hits: 0, Total: 0L, MaxHit: 0L, Targets: new HashSet<string>()));
                             if (group.Hits > 0)
                             {
                                 current.Targets.Add(name);
                             }
 
-                            firsts[group.SkillId] = (current.Casts, current.Hits + group.Hits, current.Total + group.Total, Math.Max(current.MaxHit, group.MaxHit), current.Targets);
+                            skills[group.SkillId] = (current.Casts, current.Hits + group.Hits, current.Total + group.Total, Math.Max(current.MaxHit, group.MaxHit), current.Targets);
                         }
                     }
                     foreach (var cast in fight.Casts.Where(cast => cast.MonsterId == boss && cast.Time >= from && cast.Time <= to))
                     {
-                        var current = firsts.GetValueOrDefault(cast.SkillId, (Casts: 0, Hits: 0, Total: 0L, MaxHit: 0L, Targets: new HashSet<string>()));
-                        firsts[cast.SkillId] = (current.Casts + 1, current.Hits, current.Total, current.MaxHit, current.Targets);
+                        var current = skills.GetValueOrDefault(cast.SkillId, (Casts: 0, Hits: 0, Total: 0L, MaxHit: 0L, Targets: new HashSet<string>()));
+                        skills[cast.SkillId] = (current.Casts + 1, current.Hits, current.Total, current.MaxHit, current.Targets);
                     }
                 }
-                var deaths = rounds.SelectMany(fight => fight.Deaths).Where(death => death.KillerMonsterId == boss && death.Time >= from && death.Time <= to).OrderBy(death => death.Time).ToList();
+                var deaths = roundFights.SelectMany(fight => fight.Deaths).Where(death => death.KillerMonsterId == boss && death.Time >= from && death.Time <= to).OrderBy(death => death.Time).ToList();
                 // The round's last kill of the boss within the range, with the
                 // killer's name when a player landed it; without a kill the boss
                 // stood, and its lowest recorded HP is kept instead.
-                var tail = rounds.SelectMany(fight => fight.Kills.Where(kill => kill.MonsterId == boss && kill.Time >= from && kill.Time <= to).Select(each => (each.Time, player(fight, each.ActorId) ? label(fight, each.ActorId) : null))).OrderBy(each => each.Time).Select(each => ((DateTime Time, string? Item2)?)each).LastOrDefault();
+                var lastKill = roundFights.SelectMany(fight => fight.Kills.Where(kill => kill.MonsterId == boss && kill.Time >= from && kill.Time <= to).Select(each => (each.Time, player(fight, each.ActorId) ? label(fight, each.ActorId) : null))).OrderBy(each => each.Time).Select(each => ((DateTime Time, string? Killer)?)each).LastOrDefault();
                 var total = dealt.Values.Sum(each => each.Total);
                 var lines = party.Select(name => (name, Dealt: dealt.GetValueOrDefault(name), Taken: taken.GetValueOrDefault(name), Deaths: deaths.Count(death => death.Victim == name))).Where(each => each.Dealt.Total > 0 || each.Taken > 0 || each.Deaths > 0).Select(each => new BossPlayerLine(each.name, infos[each.name], each.Dealt.Total, each.Dealt.Hits, each.Dealt.Crits, each.Dealt.MaxHit, each.Dealt.Skills is null ? "" : each.Dealt.Skills.OrderByDescending(skill => skill.Value).Select(skill => skill.Key).FirstOrDefault() ?? "", each.Taken, each.Deaths, total == 0 ? 0 : (double)each.Dealt.Total / total)).OrderByDescending(line => line.Damage).ThenByDescending(line => line.Taken).ToList();
-                var first = rounds[0].Start < from ? from : rounds[0].Start;
-                bossFights.Add(new(boss, first, tail?.Time, tail?.Item2, TimeSpan.FromSeconds(rounds.Sum(fight => fight.Duration.TotalSeconds)), total, taken.Values.Sum(), lines, firsts.Select(entry => new BossSkillLine(entry.Key, entry.Value.Casts, entry.Value.Hits, entry.Value.Total, entry.Value.MaxHit, entry.Value.Targets.Count)).OrderByDescending(line => line.Total).ThenByDescending(line => line.Casts).ToList(), deaths)
+                var first = roundFights[0].Start < from ? from : roundFights[0].Start;
+                bossFights.Add(new(boss, first, lastKill?.Time, lastKill?.Killer, TimeSpan.FromSeconds(roundFights.Sum(fight => fight.Duration.TotalSeconds)), total, taken.Values.Sum(), lines, skills.Select(entry => new BossSkillLine(entry.Key, entry.Value.Casts, entry.Value.Hits, entry.Value.Total, entry.Value.MaxHit, entry.Value.Targets.Count)).OrderByDescending(line => line.Total).ThenByDescending(line => line.Casts).ToList(), deaths)
                 {
                     Round = round + 1,
                     Rounds = groups.Count,
-                    From = rounds[0].Start,
-                    To = rounds.Max(fight => fight.End),
-                    Lowest = tail is null ? rounds.Where(fight => fight.BossLowest.ContainsKey(boss)).Min(fight => (double?)fight.BossLowest[boss]) : 0,
+                    From = roundFights[0].Start,
+                    To = roundFights.Max(fight => fight.End),
+                    Lowest = lastKill is null ? roundFights.Where(fight => fight.BossLowest.ContainsKey(boss)).Min(fight => (double?)fight.BossLowest[boss]) : 0,
                 });
             }
         }
