@@ -246,10 +246,10 @@ public sealed class CombatLog
                 break;
             }
             case SkillTriggered triggered when triggered.Toggle
-                && world.Find(triggered.CasterId) is { Kind: EntityKind.Player, SummonerId: null } triggered_caster
-                && triggered_caster.Name is not null:
+                && world.Find(triggered.CasterId) is { Kind: EntityKind.Player, SummonerId: null } caster
+                && caster.Name is not null:
             {
-                Tally(triggered_caster.Name, triggered.SkillId, triggered.Time);
+                Tally(caster.Name, triggered.SkillId, triggered.Time);
                 break;
             }
             case Healed heal when heal.Amount > 0 && _fight is not null
