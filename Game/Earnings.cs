@@ -1,7 +1,5 @@
 namespace Zenmelio.Game;
 
-using System.Numerics;
-
 /// <summary>
 /// Exp and gold tracking: the totals, the rates, and what they came from. Measuring again
 /// normally starts a new count against the live client total.
