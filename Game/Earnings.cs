@@ -85,10 +85,10 @@ public sealed partial class Earnings
         var kills = _killTimes.Count(time => now - time <= TimeSpan.FromMinutes(1));
         var points = _killTimes.Append(now).ToList();
         var span = (now - points[0]).TotalSeconds;
-        var firing = 0.0;
+        var idle = 0.0;
         for (var i = 1; i < points.Count; i++)
-            firing += Math.Max(0, (points[i] - points[i - 1] - IdleAfter).TotalSeconds);
-        return (kills, span > 0 ? Math.Min(1, firing / span) : 0);
+            idle += Math.Max(0, (points[i] - points[i - 1] - IdleAfter).TotalSeconds);
+        return (kills, span > 0 ? Math.Min(1, idle / span) : 0);
     }
     private readonly Queue<DateTime> _killTimes = new();
 
@@ -265,8 +265,8 @@ public sealed partial class Earnings
     /// </summary>
     static bool Mine(int killer, World world)
     {
-        var owner = world.Find(killer);
-        var player = owner?.SummonerId is { } summoner ? world.Find(summoner) : owner;
+        var entity = world.Find(killer);
+        var player = entity?.SummonerId is { } summoner ? world.Find(summoner) : entity;
         if (player?.IsSelf == true)
             return true;
 
@@ -407,7 +407,7 @@ public sealed partial class Earnings
             monster.Gold += gold;
             Daily.OnMonster(totals.Time, kill.MonsterId, 0, exp, jobExp, gold);
             _recent.AddFirst(new KillReward(totals.Time, kill.MonsterId, exp, jobExp, gold));
-            if (_recent.Count > 200)
+            if (_recent.Count > RecentKills)
                 _recent.RemoveLast();
         }
         _pendingKills.Clear();
