@@ -134,11 +134,11 @@ public sealed class DailyEarnings
             _days[date] = day = new DayRecord { Date = date };
 
         day.Monsters ??= new();
-        if (!day.Monsters.TryGetValue(monster, out var m)) day.Monsters[monster] = m = new();
-        m.Kills += kills;
-        m.Exp += exp;
-        m.JobExp += jobExp;
-        m.Gold += gold;
+        if (!day.Monsters.TryGetValue(monster, out var entry)) day.Monsters[monster] = entry = new();
+        entry.Kills += kills;
+        entry.Exp += exp;
+        entry.JobExp += jobExp;
+        entry.Gold += gold;
         _dirty = true;
     }
 
