@@ -37,23 +37,23 @@ public sealed class StatusTracker
                 break;
             case StatusesShown statuses:
                 {
-                    var sources = Target(statuses.TargetId);
+                    var entries = Target(statuses.TargetId);
 
                     foreach (var id in statuses.Removed)
-                        sources.Remove(id);
+                        entries.Remove(id);
                     foreach (var display in statuses.Applied)
-                        Show(sources, display, statuses.Time);
+                        Show(entries, display, statuses.Time);
                     break;
                 }
             case SkillDisplayChanged display:
                 {
                     var id = "skill:" + display.SkillId;
-                    var sources = Target(display.TargetId);
+                    var entries = Target(display.TargetId);
 
                     if (!display.Shown)
-                        sources.Remove(id);
-                    else if (!sources.ContainsKey(id))
-                        sources[id] = new Entry
+                        entries.Remove(id);
+                    else if (!entries.ContainsKey(id))
+                        entries[id] = new Entry
                         {
                             Id = display.SkillId,
                             Kind = StatusKind.Stance,
@@ -66,19 +66,19 @@ public sealed class StatusTracker
             case OwnStatusChanged change:
                 if (world.Self is { } self)
                 {
-                    var sources = Target(self.Id);
+                    var entries = Target(self.Id);
 
                     if (!change.Applied)
-                        sources.Remove(change.StatusId);
-                    else if (!sources.ContainsKey(change.StatusId))
-                        sources[change.StatusId] = NewEntry(change.StatusId, change.Level, change.Time);
+                        entries.Remove(change.StatusId);
+                    else if (!entries.ContainsKey(change.StatusId))
+                        entries[change.StatusId] = NewEntry(change.StatusId, change.Level, change.Time);
                 }
                 break;
         }
     }
 
     private Dictionary<string, Entry> Target(int id) =>
-        _byTarget.TryGetValue(id, out var sources) ? sources : _byTarget[id] = [];
+        _byTarget.TryGetValue(id, out var entries) ? entries : _byTarget[id] = [];
 
     private Entry NewEntry(string id, int level, DateTime time)
     {
