@@ -1,5 +1,3 @@
-using Zenmelio.Protocol;
-
 namespace Zenmelio.Game;
 
 /// <summary>
