@@ -282,16 +282,16 @@ public sealed class PvpTracker
     /// <summary>剛被新的敵人攻擊，要響一次警示。同一個人每個視窗只響一次。</summary>
     public int? TakeAttackAlert(DateTime now)
     {
-        int? fresh = null;
+        int? newAttacker = null;
         foreach (var (id, time) in _attackers)
         {
             if (now - time > TimeSpan.FromSeconds(2)) continue;
             // 依 attackerId 去重，超過警示視窗就算新的攻擊。
-            var fresh0 = !_attackAlerted.TryGetValue(id, out var last) || time - last >= AttackRemembered;
+            var isNew = !_attackAlerted.TryGetValue(id, out var last) || time - last >= AttackRemembered;
             _attackAlerted[id] = time;
-            if (fresh0) fresh ??= id;
+            if (isNew) newAttacker ??= id;
         }
-        return fresh;
+        return newAttacker;
     }
 
     public bool TakeAcceptAlert(DateTime now)
