@@ -15,13 +15,13 @@ public sealed class BossResetWatch
     /// <summary>掃目前 world 裡重設的 BOSS MonsterId 清單（同一輪不會重複回傳）。</summary>
     public List<string> Check(DateTime time, World world, Func<Entity, bool> isBoss, Action<string, double>? seen = null)
     {
-        var reshuffled = new List<string>();
+        var resets = new List<string>();
         if (world.MapId != _map)
         {
             _map = world.MapId;
             _lowest.Clear(); // 換圖後重新記錄最低血量
         }
-        if (time < _next) return reshuffled;
+        if (time < _next) return resets;
         _next = time.AddSeconds(1);
         foreach (var e in world.Entities.Values)
         {
@@ -29,11 +29,11 @@ public sealed class BossResetWatch
             if (e.Health is not { } h || e.MaxHealth is not { } m || m <= 0) continue;
             if (h <= 0) { _lowest.Remove(e.Id); continue; } // 死了不算
             var pct = (double)h / m;
-            if (e.MonsterId is { } mid) seen?.Invoke(mid, pct);
+            if (e.MonsterId is { } monsterId) seen?.Invoke(monsterId, pct);
             if (!_lowest.TryGetValue(e.Id, out var low)) _lowest[e.Id] = pct;
             else if (pct < low) _lowest[e.Id] = pct;
-            else if (low <= WornTo && pct >= BackAt) { if (e.MonsterId is { } zh) reshuffled.Add(zh); _lowest[e.Id] = pct; } // 從目前血量重新起算
+            else if (low <= WornTo && pct >= BackAt) { if (e.MonsterId is { } resetId) resets.Add(resetId); _lowest[e.Id] = pct; } // 從目前血量重新起算
         }
-        return reshuffled;
+        return resets;
     }
 }
