@@ -190,9 +190,9 @@ public sealed partial class TowerTracker
         if (run is not { Floors: { Count: > 0 } floors })
             return;
 
-        numbers(floors[^1]);
+        AddGain(floors[^1]);
 
-        void numbers(TowerFloor floor)
+        void AddGain(TowerFloor floor)
         {
             floor.Exp += exp;
             floor.JobExp += jobExp;
