@@ -102,8 +102,8 @@ public sealed class WorldBossTimers
                 var text = File.ReadAllText(_stonesFile).Trim();
                 if (text.StartsWith("range:") && double.TryParse(text[6..],
                         System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out var miles))
-                    StoneRange = miles;
+                        System.Globalization.CultureInfo.InvariantCulture, out var range))
+                    StoneRange = range;
                 else
                     StonesMapWide = text == "map-wide";
             }
@@ -221,8 +221,8 @@ public sealed class WorldBossTimers
                 SaveStonesMapWide();
             }
         }
-        else if (gameEvent is ChannelListed listed && listed.PvpChannel is { } wanted)
-            LearnPvpChannel(wanted);
+        else if (gameEvent is ChannelListed listed && listed.PvpChannel is { } pvpChannel)
+            LearnPvpChannel(pvpChannel);
         else if (gameEvent is PvpChannelFlagged && Channel is { } marked)
             LearnPvpChannel(marked);
         else if (gameEvent is MapEntered or MapSwitched)
@@ -342,14 +342,14 @@ public sealed class WorldBossTimers
                 // The other player saw the boss standing again.
                 if (report.AliveAt is { } aliveAt)
                 {
-                    var settling = _timers.FirstOrDefault(each => each.BossId == report.BossId
+                    var timer = _timers.FirstOrDefault(each => each.BossId == report.BossId
                         && each.Region == report.Region && each.Channel == report.Channel);
-                    if (settling is not null)
+                    if (timer is not null)
                     {
                         var reported = DateTimeOffset.FromUnixTimeSeconds(aliveAt).UtcDateTime;
-                        if (reported > settling.KilledUtc && reported > (settling.AliveUtc ?? DateTime.MinValue))
+                        if (reported > timer.KilledUtc && reported > (timer.AliveUtc ?? DateTime.MinValue))
                         {
-                            settling.AliveUtc = reported > now ? now : reported;
+                            timer.AliveUtc = reported > now ? now : reported;
                             Save();
                         }
                     }
@@ -403,8 +403,8 @@ public sealed class WorldBossTimers
         try
         {
             if (_stonesFile is not null)
-                File.WriteAllText(_stonesFile, StoneRange is { } miles
-                    ? "range:" + miles.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
+                File.WriteAllText(_stonesFile, StoneRange is { } range
+                    ? "range:" + range.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)
                     : StonesMapWide ? "map-wide" : "");
         }
         catch (Exception)
