@@ -319,7 +319,7 @@ public sealed class WorldBossTimers
             foreach (var report in reports)
             {
                 if ((!IsWorldBoss(report.BossId) && _catalog.Known)
-                    || report.Channel is < 1 or > 30
+                    || report.Channel is < 1 or > MaxChannel
                     || report.Region.Length == 0)
                     continue;
                 var killed = DateTimeOffset.FromUnixTimeSeconds(report.KilledAt).UtcDateTime;
