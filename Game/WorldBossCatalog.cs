@@ -23,13 +23,13 @@ public sealed class WorldBossCatalog
     {
         var catalog = new WorldBossCatalog();
         using var doc = JsonDocument.Parse(File.ReadAllText(file));
-        foreach (var m in doc.RootElement.EnumerateArray())
+        foreach (var entry in doc.RootElement.EnumerateArray())
         {
-            var map = m.GetProperty("mapId").GetInt32();
-            var minutes = Math.Max(1, (int)Math.Round(m.GetProperty("respawnSeconds").GetDouble() / 60.0));
-            foreach (var b in m.GetProperty("bosses").EnumerateArray())
+            var map = entry.GetProperty("mapId").GetInt32();
+            var minutes = Math.Max(1, (int)Math.Round(entry.GetProperty("respawnSeconds").GetDouble() / 60.0));
+            foreach (var boss in entry.GetProperty("bosses").EnumerateArray())
             {
-                var name = b.GetString();
+                var name = boss.GetString();
                 if (!string.IsNullOrEmpty(name))
                     catalog._bosses.TryAdd(name, (map, minutes));
             }
